@@ -474,7 +474,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             RefreshTasks();
 
             // 后台加载在线公告、广告与联系方式（不阻塞主流程）。
-            ThreadPool.QueueUserWorkItem(delegate { InitOnline(); });
+            Shown += delegate { ThreadPool.QueueUserWorkItem(delegate { InitOnline(); }); };
 
             scrollTimer = new System.Windows.Forms.Timer();
             scrollTimer.Interval = 400;
@@ -843,7 +843,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             if (data.Contacts.Count > 0) onlineContacts = data.Contacts;
 
             // 主窗口出现后再静默检查更新（不阻塞主流程）。
-            this.Shown += delegate(object s, EventArgs e) { OnlineService.CheckUpdate(this, data); };
+            this.BeginInvoke(new Action(delegate { OnlineService.CheckUpdate(this, data); }));
         }
         #endregion
 

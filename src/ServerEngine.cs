@@ -39,7 +39,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             status = s;
         }
 
-        private static bool Skip(string path)
+        internal static bool Skip(string path)
         {
             string n = Path.GetFileName(path);
             // Dot files and "~$" files are skipped.
@@ -74,9 +74,9 @@ namespace ShortcutToolkit.Tools.BackupTool
             string safe = Safe(task);
             if (safe == null) return null;
             string full = Path.GetFullPath(Net35.Combine(root, safe));
-            // The trailing backslash stops a sibling from passing the prefix test: with root
+            // The trailing separator stops a sibling from passing the prefix test: with root
             // C:\bk, the path C:\bk2\x does not start with "C:\bk\".
-            string basePath = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            string basePath = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             return full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
 
@@ -100,7 +100,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             {
                 foreach (string p in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
                 {
-                    string rel = p.Substring(folder.Length).TrimStart('\\');
+                    string rel = p.Substring(folder.Length).Replace('/', '\\').TrimStart('\\');
                     // Any path segment starting with "." is skipped, which covers .backup_trash
                     // and other internal folders.
                     if (Skip(p) || rel.StartsWith(".") || rel.IndexOf("\\.") >= 0) continue;

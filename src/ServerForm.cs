@@ -102,7 +102,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             FormClosing+=(_,e)=>Stop();
 
             // 初始化在线功能（后台线程，不阻塞 UI）
-            ThreadPool.QueueUserWorkItem(_ => InitOnline());
+            Shown += (_, __) => ThreadPool.QueueUserWorkItem(o => InitOnline());
 
             // Starts the service automatically with the loaded settings when the window first
             // appears. If they fail validation, only the warning box is shown.
@@ -123,9 +123,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             BeginInvoke((Action)(() => { bannerLabel.Text = d.BannerText; bannerLink = d.BannerLink; }));
             if (!Net35.IsWhite(d.ImageAdUrl)) { imageAdLink = d.ImageAdLink ?? "https://www.backup-vendor.example"; OnlineService.LoadImageAsync(d.ImageAdUrl, imageAdBox); }
             else OnlineService.LoadImageAsync(null, imageAdBox);
-            // The update check only runs if this handler is attached before the form's first Shown
-            // event.
-            Shown += (_, __) => OnlineService.CheckUpdate(this, d);
+            BeginInvoke((Action)(() => OnlineService.CheckUpdate(this, d)));
         }
 
         void ShowAbout(object sender, EventArgs e)

@@ -92,6 +92,10 @@ namespace ShortcutToolkit.Tools.BackupTool {
         public Tuple<double, double> Get(string rel) { return states.ContainsKey(rel) ? states[rel] : null; }
         public void Set(string rel, double lm, double rm) { states[rel] = Tuple.Create(lm, rm); }
         public bool Contains(string rel) { return states.ContainsKey(rel); }
+        /// <summary>
+        /// Drops rel and every path under it; an empty rel drops them all.
+        /// </summary>
+        public void Remove(string rel) { foreach (string k in new List<string>(states.Keys)) if (rel.Length == 0 || k == rel || k.StartsWith(rel + "\\")) states.Remove(k); }
         public void Save() { 
             try {
                 StringBuilder sb = new StringBuilder();
