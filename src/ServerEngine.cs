@@ -80,9 +80,9 @@ namespace ShortcutToolkit.Tools.BackupTool
             return full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
 
-        private static void Send(NetworkStream s, string t) { byte[] b = Encoding.UTF8.GetBytes(t + "\n"); s.Write(b, 0, b.Length); }
+        internal static void Send(NetworkStream s, string t) { byte[] b = Encoding.UTF8.GetBytes(t + "\n"); s.Write(b, 0, b.Length); }
 
-        private static string Read(NetworkStream s)
+        internal static string Read(NetworkStream s)
         {
             StringBuilder sb = new StringBuilder();
             // Each byte is cast straight to char, so only single-byte ASCII lines read correctly;
@@ -193,7 +193,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         }
 
         // 客户端协议：先发 DEDUP 试秒传（服务端已有同内容对象则直接登记文件名，完全跳过数据传输），未命中再 UPLOAD 推送数据。
-        private static string FileHash(string path)
+        internal static string FileHash(string path)
         {
             try { using (SHA256 h = SHA256.Create()) using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) return Util.Hex(h.ComputeHash(fs)); }
             catch { return null; }

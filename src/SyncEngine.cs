@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 
 namespace ShortcutToolkit.Tools.BackupTool
@@ -44,13 +42,9 @@ namespace ShortcutToolkit.Tools.BackupTool
             public void Dispose() { try { S.Dispose(); } catch { } try { Client.Close(); } catch { } }
         }
 
-        private static void Send(Conn c, string t) { byte[] b = Encoding.UTF8.GetBytes(t + "\n"); c.S.Write(b, 0, b.Length); }
-
-        private static string Read(Conn c)
-        {
-            StringBuilder sb = new StringBuilder();
-            while (true) { int x = c.S.ReadByte(); if (x < 0) throw new IOException("连接已关闭"); if (x == '\n') return sb.ToString().TrimEnd('\r'); sb.Append((char)x); }
-        }
+        // 行协议与服务端共用同一套收发
+        private static void Send(Conn c, string t) { ServerEngine.Send(c.S, t); }
+        private static string Read(Conn c) { return ServerEngine.Read(c.S); }
 
         /// <summary>
         /// Connects and answers the server's NONCE with an HMAC over "nonce|field"; throws with a
@@ -173,7 +167,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         // ===== 路径 =====
         private static string RelOf(string root, string full)
         {
-            return full.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '\\').Replace('/', '\\').TrimStart('\\');
+            return full.Substring(root.Length).Replace('/', '\\').TrimStart('\\');
         }
 
         private static string LocalOf(string root, string rel) { return Path.Combine(root, rel.Replace('\\', Path.DirectorySeparatorChar)); }
@@ -185,11 +179,6 @@ namespace ShortcutToolkit.Tools.BackupTool
 
         private static bool Same(double a, double b) { return Math.Abs(a - b) <= Tolerance; }
 
-        private static string FileHash(string path)
-        {
-            using (SHA256 h = SHA256.Create()) using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) return Util.Hex(h.ComputeHash(fs));
-        }
-
         private static string Num(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
 
         // ===== 单个任务的一轮同步 =====
@@ -199,7 +188,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             // 本地目录缺失或不可读：跳过本任务，绝不当成删除
             if (!Directory.Exists(local)) { status("本地目录不存在，已跳过：" + local); return; }
             StateDB db = new StateDB(local);
-            Dictionary<string, Tuple<long, double>> remote = new Dictionary<string, Tuple<long, double>>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, double> remote = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             List<string> tombs = new List<string>();
             int deleted = 0;
             Conn c = OpenTask(t);
@@ -230,7 +219,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 {
                     string[] p = x.Split('|'); long size; double mt;
                     if (p.Length == 3 && long.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out size) && double.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out mt))
-                        remote[Util.UnB64(p[0])] = Tuple.Create(size, mt);
+                        remote[Util.UnB64(p[0])] = mt;
                 }
             }
             catch { Quit(c); throw; }
@@ -255,12 +244,12 @@ namespace ShortcutToolkit.Tools.BackupTool
             foreach (var kv in mine)
             {
                 Tuple<double, double> st = db.Get(kv.Key);
-                Tuple<long, double> r;
+                double r;
                 if (Tombed(tombs, kv.Key)) continue;
                 if (!remote.TryGetValue(kv.Key, out r)) { ups.Add(kv.Key); continue; }
-                bool lc = st == null || !Same(kv.Value, st.Item1), rc = st == null || !Same(r.Item2, st.Item2);
-                if (Same(kv.Value, r.Item2)) { if (lc || rc) db.Set(kv.Key, kv.Value, r.Item2); }
-                else if (lc && rc) { if (kv.Value > r.Item2) ups.Add(kv.Key); else downs.Add(kv.Key); }
+                bool lc = st == null || !Same(kv.Value, st.Item1), rc = st == null || !Same(r, st.Item2);
+                if (Same(kv.Value, r)) { if (lc || rc) db.Set(kv.Key, kv.Value, r); }
+                else if (lc && rc) { if (kv.Value > r) ups.Add(kv.Key); else downs.Add(kv.Key); }
                 else if (lc) ups.Add(kv.Key);
                 else if (rc) downs.Add(kv.Key);
             }
@@ -332,8 +321,9 @@ namespace ShortcutToolkit.Tools.BackupTool
             FileInfo fi = new FileInfo(path);
             if (!fi.Exists) return false;
             long size = fi.Length; double mt = Util.Unix(fi.LastWriteTimeUtc);
-            string b = Util.B64(rel);
-            Send(c, "DEDUP " + b + " " + FileHash(path) + " " + size.ToString(CultureInfo.InvariantCulture) + " " + Num(mt));
+            string b = Util.B64(rel), hash = ServerEngine.FileHash(path);
+            if (hash == null) return false;
+            Send(c, "DEDUP " + b + " " + hash + " " + size.ToString(CultureInfo.InvariantCulture) + " " + Num(mt));
             string r = Read(c);
             if (r.StartsWith("NEED ")) { SendBytes(c, path, long.Parse(r.Substring(5), CultureInfo.InvariantCulture), size); r = Read(c); }
             else if (r.StartsWith("ERROR") && r != "ERROR DELETED")
@@ -383,7 +373,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 while (remaining > 0) { int n = c.S.Read(buf, 0, (int)Math.Min(buf.Length, remaining)); if (n <= 0) throw new IOException("文件传输中断"); f.Write(buf, 0, n); remaining -= n; }
             }
             Send(c, "HASH " + Util.B64(rel));
-            if (Read(c) != "HASH " + FileHash(tmp)) { File.Delete(tmp); Logger.Warn("下载校验不一致，下轮重试: " + rel); return false; }
+            if (Read(c) != "HASH " + ServerEngine.FileHash(tmp)) { File.Delete(tmp); Logger.Warn("下载校验不一致，下轮重试: " + rel); return false; }
             if (File.Exists(path)) File.Delete(path);
             File.Move(tmp, path);
             File.SetLastWriteTimeUtc(path, Util.FromUnix(mt));
