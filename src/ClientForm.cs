@@ -453,7 +453,7 @@ namespace ShortcutToolkit.Tools.BackupTool
 
             // 最小化收到托盘，单击不弹窗（用右键菜单或双击恢复）
             Resize += delegate { if (WindowState == FormWindowState.Minimized) Hide(); };
-            FormClosing += delegate { Stop(); };
+            FormClosing += delegate { Stop(); trayIcon.Visible = false; };
             string savedIp, savedSecret;
             int savedPort, savedInterval, savedConcurrency;
             bool savedStartup, savedDeleteSync;

@@ -190,7 +190,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 tempExe = Net35.Combine(new[] { tempDir, Path.GetFileNameWithoutExtension(currentExe) + ".new.exe" });
                 using (WebClient client = new WebClient()) { client.Headers.Add("User-Agent", "CalvotoBackup/" + Version); client.DownloadFile(ResolveAbsolute(update.DownloadUrl), tempExe); }
                 byte[] head = new byte[2];
-                using (FileStream fs = new FileStream(tempExe, FileMode.Open, FileAccess.Read)) { if (fs.Read(head, 0, 2) != 2 || head[0] != 0x4D || head[1] != 0x5A) throw new InvalidDataException("下载的文件不是有效的可执行程序。"); }
+                using (FileStream fs = new FileStream(tempExe, FileMode.Open, FileAccess.Read)) { if (fs.Read(head, 0, 2) != 2 || head[0] != 0x4D || head[1] != 0x5A) { fs.Close(); try { File.Delete(tempExe); } catch { } throw new InvalidDataException("下载的文件不是有效的可执行程序。"); } }
                 if (!Net35.IsWhite(update.Sha256))
                 {
                     string downloaded = Sha256Of(tempExe);
@@ -325,7 +325,6 @@ namespace ShortcutToolkit.Tools.BackupTool
             lock (SyncRoot)
             {
                 if (_resolved) return;
-                _resolved = true;
                 string version = DefaultVersion;
                 string website = DefaultWebsite;
                 string title = ToolName + " · 快捷工具包";
@@ -370,6 +369,8 @@ namespace ShortcutToolkit.Tools.BackupTool
                 _content = content;
                 _copyright = copyright;
                 _contact = contact;
+                // Set last, so a reader outside the lock never sees the flag before the fields.
+                _resolved = true;
             }
         }
         public static string Version { get { ResolveOnce(); return _version; } }
@@ -476,7 +477,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             ok.Click += delegate { form.Close(); };
             form.Controls.Add(ok);
             form.AcceptButton = ok;
-            form.ShowDialog(owner);
+            using (form) form.ShowDialog(owner);
         }
     }
 }

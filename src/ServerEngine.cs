@@ -95,7 +95,9 @@ namespace ShortcutToolkit.Tools.BackupTool
         private string[] Scan(string folder)
         {
             List<string> list = new List<string>();
-            if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
+            // A missing folder is listed as empty and not created, so a task folder deleted on
+            // purpose stays deleted.
+            if (!Directory.Exists(folder)) return list.ToArray();
             try
             {
                 foreach (string p in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
@@ -111,7 +113,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                     list.Add(Util.B64(rel) + "|" + fi.Length.ToString(CultureInfo.InvariantCulture) + "|" + mt.ToString("R", CultureInfo.InvariantCulture));
                 }
             }
-            catch { }
+            // A scan broken off partway is not the folder's state: it fails, so the index and
+            // the tombs stay as they were.
+            catch (Exception ex) { throw new InvalidOperationException("目录扫描失败: " + folder, ex); }
             return list.ToArray();
         }
 
@@ -298,8 +302,10 @@ namespace ShortcutToolkit.Tools.BackupTool
                 if (File.Exists(obj) && new FileInfo(obj).Length == size && ObjectIntact(hash))
                 {
                     // If both link and copy fail, the client gets ERROR IO and the index and tombs
-                    // are untouched.
-                    if (!LinkObject(obj, target)) { try { File.Copy(obj, target, true); } catch { Send(s, "ERROR IO"); return; } }
+                    // are untouched. Hard links share one timestamp, so a file whose time differs
+                    // from the object's gets a copy of its own.
+                    bool ownTime = File.GetLastWriteTimeUtc(obj) != Util.FromUnix(mt);
+                    if (!LinkObject(obj, target) || ownTime) { try { if (ownTime) File.Delete(target); File.Copy(obj, target, true); } catch { Send(s, "ERROR IO"); return; } }
                     File.SetLastWriteTimeUtc(target, Util.FromUnix(mt));
                     UpdateIndex(task, rel, size, mt);
                     ClearTomb(task, rel); // 客户端有了本文件，墓碑作废
@@ -351,7 +357,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                     Logger.Info("服务端接收文件(去重): " + rel + " (" + size + "B)");
                     Send(s, "OK"); return;
                 }
-                catch { try { if (File.Exists(part)) File.Delete(part); } catch { } throw; }
+                // A dropped connection keeps the .part so the next DEDUP resumes from it; the hash
+                // check above catches a bad one.
+                catch (Exception ex) { if (!(ex is IOException)) { try { if (File.Exists(part)) File.Delete(part); } catch { } } throw; }
             }
         }
 
@@ -531,14 +539,14 @@ namespace ShortcutToolkit.Tools.BackupTool
                 string trashDir = Net35.Combine(Path.GetDirectoryName(path), ".backup_trash");
                 if (!Directory.Exists(trashDir)) Directory.CreateDirectory(trashDir);
                 // The suffix has one-second resolution; deleting the same name twice within one
-                // second makes the move fail, which is logged. The trash folder starts with "." so
-                // Scan skips it.
+                // second makes the move fail, which is logged and passed to the caller. The trash
+                // folder starts with "." so Scan skips it.
                 string dest = Path.GetFileName(path) + "." + DateTime.Now.ToString("yyyyMMddHHmmss");
                 string destPath = Net35.Combine(trashDir, dest);
                 if (File.Exists(path)) File.Move(path, destPath);
                 Logger.Info("服务端删除到回收站: " + path);
             }
-            catch (Exception ex) { Logger.Error("服务端删除失败: " + path, ex); }
+            catch (Exception ex) { Logger.Error("服务端删除失败: " + path, ex); throw; }
         }
         private void DeleteToTrashDir(string path)
         {
@@ -551,7 +559,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                 if (Directory.Exists(path)) Directory.Move(path, destPath);
                 Logger.Info("服务端目录删除到回收站: " + path);
             }
-            catch (Exception ex) { Logger.Error("服务端目录删除失败: " + path, ex); }
+            catch (Exception ex) { Logger.Error("服务端目录删除失败: " + path, ex); throw; }
         }
 
         // ===== 删除记录（让客户端删除可被发现/撤销/手动补记）=====
@@ -562,10 +570,10 @@ namespace ShortcutToolkit.Tools.BackupTool
                 if (rel == null) return;
                 bool isDir = rel.StartsWith("D:");
                 string body = isDir ? rel.Substring(2) : rel;
-                string prefix = string.IsNullOrEmpty(task) ? "" : Path.GetFileName(task.TrimEnd('\\', '/')) + "\\";
+                string prefix = string.IsNullOrEmpty(task) || IsWholeTree(task) ? "" : Path.GetFileName(task.TrimEnd('\\', '/')) + "\\";
                 // Local time in a form DateTime.TryParse reads back. The path gets the task folder
-                // name as prefix so one root log serves every task, and "D:" with an empty body
-                // becomes "name\".
+                // name as prefix so one root log serves every task (the whole tree's paths are
+                // already relative to the root), and "D:" with an empty body becomes "name\".
                 string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "|" + (isDir ? "D" : "F") + "|" + prefix + body;
                 lock (deletionLock) Net35.AppendAllLines(Net35.Combine(root, DeletionsFile), new[] { line });
             }
@@ -922,7 +930,8 @@ namespace ShortcutToolkit.Tools.BackupTool
         // 撤销删除记录：从记录文件中移除该条并清除对应墓碑，使文件可被重新同步
         public bool UndoDeletionAt(int index)
         {
-            lock (deletionLock)
+            // tombLock before deletionLock, the same order as AddTomb and GetTombs.
+            lock (tombLock) lock (deletionLock)
             {
                 try
                 {
@@ -1127,7 +1136,8 @@ namespace ShortcutToolkit.Tools.BackupTool
                     if (Path.GetFileName(dir).StartsWith(".")) continue; // 跳过服务端内部目录（对象池/回收站/冲突）
                     // force bypasses the 300 s cache, so TombScan runs against the previous index
                     // on every patrol.
-                    GetList(dir, true); // 强制重扫：检测到消失即记墓碑
+                    // A folder whose scan fails is skipped this round; the others are still scanned.
+                    try { GetList(dir, true); } catch { } // 强制重扫：检测到消失即记墓碑
                 }
             }
             catch { }

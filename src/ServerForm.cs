@@ -98,8 +98,8 @@ namespace ShortcutToolkit.Tools.BackupTool
             // Minimizing hides the window to the tray. The tray double-click or menu item brings
             // it back.
             Resize += (_, __) => { if (WindowState == FormWindowState.Minimized) Hide(); };
-            // Closing the window stops the engine before the form goes away.
-            FormClosing+=(_,e)=>Stop();
+            // Closing the window stops the engine and hides the tray icon before the form goes away.
+            FormClosing+=(_,e)=>{Stop();trayIcon.Visible=false;};
 
             // 初始化在线功能（后台线程，不阻塞 UI）
             Shown += (_, __) => ThreadPool.QueueUserWorkItem(o => InitOnline());
@@ -173,7 +173,9 @@ namespace ShortcutToolkit.Tools.BackupTool
                 // Settings are saved before the engine starts, so they persist even if starting
                 // fails.
                 ShortcutToolkit.Tools.BackupTool.Config.SaveServer(folder.Text.Trim(), p, secret.Text, startup.Checked);
-                engine=new ServerEngine(folder.Text.Trim(),p,secret.Text,SetStatus); engine.Start();
+                // The engine is kept only once Start has returned, so a failed start leaves the
+                // service stopped.
+                var eng=new ServerEngine(folder.Text.Trim(),p,secret.Text,SetStatus); eng.Start(); engine=eng;
                 // Inputs stay disabled while running so the shown settings always match the
                 // running engine.
                 toggle.Text="停止服务"; toggle.BackColor=Color.FromArgb(220,38,38); browse.Enabled=startup.Enabled=secret.Enabled=port.Enabled=folder.Enabled=false;
@@ -269,7 +271,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     parent.Nodes.Add(node);
                 }
             }
-            catch { }
+            catch (Exception ex) { info.Text = "读取目录失败：" + ex.Message; }
         }
 
         /// <summary>
@@ -395,7 +397,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     lv.Items.Add(new ListViewItem(row));
                 }
             }
-            catch { }
+            catch (Exception ex) { MessageBox.Show("读取删除记录失败：" + ex.Message, "删除记录"); }
         }
     }
 }

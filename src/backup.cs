@@ -19,15 +19,16 @@ namespace ShortcutToolkit.Tools.BackupTool {
                     int i = line.IndexOf('=');
                     if (i < 0) continue;
                     // Only the first '=' splits, so a value may itself contain '='. Keys match
-                    // case-sensitively, and for a repeated key the last line wins.
+                    // case-sensitively, and for a repeated key the last line wins. A number that
+                    // does not parse keeps the default.
                     string key = line.Substring(0, i), val = line.Substring(i + 1);
                     if (key == "ServerIp") ip = val;
-                    else if (key == "Port") int.TryParse(val, out port);
+                    else if (key == "Port") { int n; if (int.TryParse(val, out n)) port = n; }
                     else if (key == "Secret") { string s = Util.DecryptSecret(val); if (!Net35.IsWhite(s)) secret = s; }
-                    else if (key == "Interval") int.TryParse(val, out interval);
+                    else if (key == "Interval") { int n; if (int.TryParse(val, out n)) interval = n; }
                     else if (key == "Startup") startup = (val == "1");
                     else if (key == "DeleteSync") deleteSync = (val == "1");
-                    else if (key == "Concurrency") int.TryParse(val, out concurrency);
+                    else if (key == "Concurrency") { int n; if (int.TryParse(val, out n)) concurrency = n; }
                     else if (key == "Task") { string[] parts = val.Split('|'); if (parts.Length == 2) tasks.Add(new SyncTask(parts[0], parts[1])); }
                 }
             } catch { }
@@ -56,7 +57,7 @@ namespace ShortcutToolkit.Tools.BackupTool {
                     int i = line.IndexOf('=');
                     if (i < 0) continue;
                     string key = line.Substring(0, i), val = line.Substring(i + 1);
-                    if (key == "Folder") folder = val; else if (key == "Port") int.TryParse(val, out port);
+                    if (key == "Folder") folder = val; else if (key == "Port") { int n; if (int.TryParse(val, out n)) port = n; }
                     else if (key == "Secret") { string s = Util.DecryptSecret(val); if (!Net35.IsWhite(s)) secret = s; }
                     else if (key == "Startup") startup = (val == "1");
                 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ShortcutToolkit.Tools.BackupTool;
 using Xunit;
@@ -75,6 +76,11 @@ namespace BackupTool.Tests
                 File.WriteAllText(Path.Combine(a, "x.txt"), "x");
                 lb.Pass(false, new SyncTask(a, "docs"));
                 Assert.True(File.Exists(Path.Combine(lb.Root, "docs", "x.txt")));
+
+                // Undoing while records and tombs are added does not deadlock.
+                var add = Task.Run(() => { for (int i = 0; i < 1000; i++) lb.Server.AddManualDeletion("docs\\n" + i + ".txt", false); });
+                var undo = Task.Run(() => { for (int i = 0; i < 1000; i++) lb.Server.UndoDeletionAt(0); });
+                Assert.True(Task.WaitAll(new[] { add, undo }, 30000));
             }
         }
 

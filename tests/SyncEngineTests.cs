@@ -116,6 +116,13 @@ namespace BackupTool.Tests
                 File.Delete(Path.Combine(a, "back.txt"));
                 lb.Pass(false, new SyncTask(a, "docs"));
                 Assert.Equal("y", File.ReadAllText(Path.Combine(a, "back.txt")));
+
+                // A whole-tree client's deletion is logged relative to the storage root.
+                string whole = Loopback.NewDir();
+                lb.Pass(true, new SyncTask(whole, "<ROOT>"));
+                File.Delete(Path.Combine(whole, "docs", "back.txt"));
+                lb.Pass(true, new SyncTask(whole, "<ROOT>"));
+                Assert.Contains(lb.Server.LoadDeletions(), r => r[1] == "F" && r[2] == "docs\\back.txt");
             }
         }
 
@@ -250,7 +257,7 @@ namespace BackupTool.Tests
         [Fact]
         public void AWholeTaskTombEmptiesTheLocalFolder()
         {
-            using (var lb = new Loopback("docs"))
+            using (var lb = new Loopback("docs", "pics"))
             {
                 string a = Loopback.NewDir();
                 Loopback.Write(Path.Combine(a, "x.txt"), "x", T1);
@@ -261,6 +268,11 @@ namespace BackupTool.Tests
                 lb.Pass(false, new SyncTask(a, "docs"));
                 Assert.DoesNotContain(Directory.GetFileSystemEntries(a), p => !Path.GetFileName(p).StartsWith("."));
                 Assert.False(Directory.Exists(Path.Combine(lb.Root, "docs")));
+
+                // A task folder deleted before the server ever listed it is not made again.
+                lb.Server.DeleteEntry("pics", true);
+                lb.Pass(false, new SyncTask(Loopback.NewDir(), "pics"));
+                Assert.False(Directory.Exists(Path.Combine(lb.Root, "pics")));
             }
         }
     }
