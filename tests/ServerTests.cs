@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using ShortcutToolkit.Tools.BackupTool;
 using Xunit;
@@ -78,9 +77,10 @@ namespace BackupTool.Tests
                 Assert.True(File.Exists(Path.Combine(lb.Root, "docs", "x.txt")));
 
                 // Undoing while records and tombs are added does not deadlock.
-                var add = Task.Run(() => { for (int i = 0; i < 1000; i++) lb.Server.AddManualDeletion("docs\\n" + i + ".txt", false); });
-                var undo = Task.Run(() => { for (int i = 0; i < 1000; i++) lb.Server.UndoDeletionAt(0); });
-                Assert.True(Task.WaitAll(new[] { add, undo }, 30000));
+                var add = new Thread(() => { for (int i = 0; i < 1000; i++) lb.Server.AddManualDeletion("docs\\n" + i + ".txt", false); }) { IsBackground = true };
+                var undo = new Thread(() => { for (int i = 0; i < 1000; i++) lb.Server.UndoDeletionAt(0); }) { IsBackground = true };
+                add.Start(); undo.Start();
+                Assert.True(add.Join(30000) && undo.Join(30000));
             }
         }
 
