@@ -19,12 +19,12 @@ namespace ShortcutToolkit.Tools.BackupTool
         private readonly int port;
         private readonly Action<string> status;
         // 每任务的文件清单索引：避免每次 LIST 都全盘扫描
-        private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, System.Tuple<long, double>>> fileIndex =
-            new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, System.Tuple<long, double>>>();
+        private readonly Dictionary<string, Dictionary<string, Tuple<long, double>>> fileIndex =
+            new Dictionary<string, Dictionary<string, Tuple<long, double>>>();
         /// <summary>
         /// Time of the last full scan per task, in local time.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<string, System.DateTime> indexTime = new System.Collections.Generic.Dictionary<string, System.DateTime>();
+        private readonly Dictionary<string, DateTime> indexTime = new Dictionary<string, DateTime>();
         private const double IndexRefreshSeconds = 300;
         private readonly object indexLock = new object();
         private volatile bool running;
@@ -122,7 +122,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         private string[] GetList(string task) { return GetList(task, false); }
         private string[] GetList(string task, bool force)
         {
-            System.Collections.Generic.Dictionary<string, System.Tuple<long, double>> jd;
+            Dictionary<string, Tuple<long, double>> jd;
             DateTime lastScan;
             lock (indexLock)
             {
@@ -135,10 +135,10 @@ namespace ShortcutToolkit.Tools.BackupTool
                 if (need)
                 {
                     // 扫描前先保留当前索引做墓碑对比：否则扫描路径会把“曾有但现已不存在”的文件直接抹掉，永远不进入墓碑（删除同步失效）
-                    System.Collections.Generic.Dictionary<string, System.Tuple<long, double>> tjd;
+                    Dictionary<string, Tuple<long, double>> tjd;
                     fileIndex.TryGetValue(task, out tjd);
                     string[] tindex = Scan(task);
-                    jd = new System.Collections.Generic.Dictionary<string, System.Tuple<long, double>>();
+                    jd = new Dictionary<string, Tuple<long, double>>();
                     foreach (string x in tindex)
                     {
                         string[] tpart = x.Split('|');
@@ -147,7 +147,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                         long tsize; double tmt;
                         if (long.TryParse(tpart[1], NumberStyles.None, CultureInfo.InvariantCulture, out tsize)
                             && double.TryParse(tpart[2], NumberStyles.Float, CultureInfo.InvariantCulture, out tmt))
-                            jd[trel] = System.Tuple.Create(tsize, tmt);
+                            jd[trel] = Tuple.Create(tsize, tmt);
                     }
                     fileIndex[task] = jd; indexTime[task] = DateTime.Now;
                     // No diff is made on a task's first scan, because the index lives only in
@@ -159,7 +159,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     // sent to the client but is missing from the index.
                     return tindex;
                 }
-                System.Collections.Generic.List<string> tlist = new System.Collections.Generic.List<string>();
+                List<string> tlist = new List<string>();
                 if (jd != null) foreach (var kv in jd) tlist.Add(Util.B64(kv.Key) + "|" + kv.Value.Item1.ToString(CultureInfo.InvariantCulture) + "|" + kv.Value.Item2.ToString("R", CultureInfo.InvariantCulture));
                 return tlist.ToArray();
             }
@@ -169,10 +169,10 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             lock (indexLock)
             {
-                System.Collections.Generic.Dictionary<string, System.Tuple<long, double>> jd;
+                Dictionary<string, Tuple<long, double>> jd;
                 // Updated only when the task already has an index; otherwise the next GetList
                 // scans anyway.
-                if (fileIndex.TryGetValue(task, out jd)) jd[rel] = System.Tuple.Create(size, mt);
+                if (fileIndex.TryGetValue(task, out jd)) jd[rel] = Tuple.Create(size, mt);
             }
         }
 
@@ -180,7 +180,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             lock (indexLock)
             {
-                System.Collections.Generic.Dictionary<string, System.Tuple<long, double>> jd;
+                Dictionary<string, Tuple<long, double>> jd;
                 if (fileIndex.TryGetValue(task, out jd)) jd.Remove(rel);
             }
         }
@@ -209,7 +209,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         /// </summary>
         private string ObjectsPath(string hash) { return Net35.Combine(root, ".objects", hash.ToLowerInvariant()); } // 内容对象存储：.objects/{sha256}
         private readonly object objLock = new object();
-        private readonly System.Collections.Generic.Dictionary<string, object> objLocks = new System.Collections.Generic.Dictionary<string, object>();
+        private readonly Dictionary<string, object> objLocks = new Dictionary<string, object>();
 
         // 内容对象锁：并发 DEDUP 相同内容时串行化，避免 .part 竞态与对象不完整
         private object GetObjLock(string hash)
@@ -231,7 +231,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             if (File.Exists(okp)) return true; // 已校验通过
             if (string.Equals(FileHash(p), hash, StringComparison.OrdinalIgnoreCase)) { try { File.WriteAllText(okp, "ok"); } catch { } return true; }
             // One retry after 50 ms before the object is declared corrupt.
-            System.Threading.Thread.Sleep(50);
+            Thread.Sleep(50);
             if (string.Equals(FileHash(p), hash, StringComparison.OrdinalIgnoreCase)) { try { File.WriteAllText(okp, "ok"); } catch { } return true; }
             Logger.Warn("内容对象损坏，已删除并等待重新接收: " + hash);
             // The object and its partial files are removed so the next DEDUP receives the content
@@ -406,9 +406,9 @@ namespace ShortcutToolkit.Tools.BackupTool
         private const string DeletionsFile = ".backup_deletions.dat"; // 删除记录（可查看/撤销）
         private readonly object deletionLock = new object();
 
-        private System.Collections.Generic.Dictionary<string, double> LoadTombs(string task)
+        private Dictionary<string, double> LoadTombs(string task)
         {
-            System.Collections.Generic.Dictionary<string, double> d = new System.Collections.Generic.Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, double> d = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 string f = Net35.Combine(task, TombsFile); if (!File.Exists(f)) return d;
@@ -428,14 +428,14 @@ namespace ShortcutToolkit.Tools.BackupTool
             catch { }
             return d;
         }
-        private void SaveTombs(string task, System.Collections.Generic.Dictionary<string, double> tombs)
+        private void SaveTombs(string task, Dictionary<string, double> tombs)
         {
             try
             {
                 string f = Net35.Combine(task, TombsFile);
                 // An empty set removes the file.
                 if (tombs.Count == 0) { if (File.Exists(f)) File.Delete(f); return; }
-                System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+                List<string> lines = new List<string>();
                 foreach (var kv in tombs) lines.Add(kv.Key + "|" + kv.Value.ToString("R", CultureInfo.InvariantCulture));
                 Net35.WriteAllLines(f, lines);
             }
@@ -454,11 +454,11 @@ namespace ShortcutToolkit.Tools.BackupTool
         // 任务根即服务端整个备份根目录（<ROOT>）时为真
         private bool IsWholeTree(string task) { try { return string.Equals((task ?? "").TrimEnd('\\', '/'), Path.GetFullPath(root).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase); } catch { return false; } }
         // 墓碑 + 删除记录合并视图：客户端回退删除时，无论本机是否拿到过墓碑文件都能执行
-        private System.Collections.Generic.List<string> GetTombs(string task)
+        private List<string> GetTombs(string task)
         {
             lock (tombLock)
             {
-                System.Collections.Generic.List<string> res = new System.Collections.Generic.List<string>(LoadTombs(task).Keys);
+                List<string> res = new List<string>(LoadTombs(task).Keys);
                 try
                 {
                     bool whole = IsWholeTree(task);
@@ -487,7 +487,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         }
 
         // 消失检测：对比两次扫描，本该存在的条目消失了 -> 记墓碑（只记不删；散落过多视为异常并告警跳过）
-        private void TombScan(string task, System.Collections.Generic.Dictionary<string, Tuple<long, double>> old, System.Collections.Generic.Dictionary<string, Tuple<long, double>> cur)
+        private void TombScan(string task, Dictionary<string, Tuple<long, double>> old, Dictionary<string, Tuple<long, double>> cur)
         {
             lock (tombLock)
             {
@@ -978,12 +978,12 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             lock (indexLock)
             {
-                System.Collections.Generic.Dictionary<string, System.Tuple<long, double>> jd;
+                Dictionary<string, Tuple<long, double>> jd;
                 if (fileIndex.TryGetValue(task, out jd))
                 {
                     // An empty rel clears the task's whole index.
                     string prefix = string.IsNullOrEmpty(rel) ? "" : rel + "\\";
-                    System.Collections.Generic.List<string> rm = new System.Collections.Generic.List<string>();
+                    List<string> rm = new List<string>();
                     foreach (string k in jd.Keys)
                         if (string.IsNullOrEmpty(prefix) || k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) rm.Add(k);
                     foreach (string k in rm) jd.Remove(k);
@@ -994,15 +994,15 @@ namespace ShortcutToolkit.Tools.BackupTool
         // ===== 删除巡检：监听服务端目录，发现未经客户端知情的手动删除（FileSystemWatcher 事件 + 兜底定时扫描）=====
         private const int PatrolIntervalSeconds = 120; // 兜底巡检间隔（监听即时触发为主）
         private Thread patrolThread;
-        private System.IO.FileSystemWatcher srvWatcher;
+        private FileSystemWatcher srvWatcher;
         private volatile bool rescanPending;
         private const int RecentDeleteSeconds = 120; // 拒绝回传的删除强保护时长（秒）
         // 检测到删除后，还记录「最近删除」：该时窗内回传同名条目一律拒绝——
         // 防止客户端用残留的旧缓存把手动删除的文件/整个目录复活
-        private readonly System.Collections.Generic.Dictionary<string, double> recentDeletions = new System.Collections.Generic.Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, double> recentDeletions = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         private readonly object recentLock = new object();
         // 待确认的删除事件：全路径 -> 事件时间
-        private readonly System.Collections.Generic.Dictionary<string, double> pendingDelete = new System.Collections.Generic.Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, double> pendingDelete = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         private readonly object pendLock = new object();
 
         private void SetupWatcher()
@@ -1011,7 +1011,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             {
                 if (!Directory.Exists(root)) return;
                 // Only name changes are watched; content writes raise no events.
-                srvWatcher = new System.IO.FileSystemWatcher(root) { IncludeSubdirectories = true, InternalBufferSize = 65536, NotifyFilter = System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.DirectoryName };
+                srvWatcher = new FileSystemWatcher(root) { IncludeSubdirectories = true, InternalBufferSize = 65536, NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName };
                 srvWatcher.Deleted += OnSrvDeleted;
                 srvWatcher.Renamed += OnSrvRenamed;
                 srvWatcher.Error += OnSrvError;
@@ -1021,29 +1021,29 @@ namespace ShortcutToolkit.Tools.BackupTool
             catch (Exception ex) { Logger.Warn("服务端目录监听启动失败，降级为定时巡检: " + ex.Message); }
         }
 
-        private void OnSrvDeleted(object sender, System.IO.FileSystemEventArgs e)
+        private void OnSrvDeleted(object sender, FileSystemEventArgs e)
         {
             rescanPending = true;
             // Normalized with GetFullPath so the key matches the full path DeletionBlocks builds.
-            try { if (IsSyncablePath(e.FullPath)) { string np = System.IO.Path.GetFullPath(e.FullPath); lock (pendLock) pendingDelete[np] = Util.Unix(System.DateTime.UtcNow); } } catch { }
+            try { if (IsSyncablePath(e.FullPath)) { string np = Path.GetFullPath(e.FullPath); lock (pendLock) pendingDelete[np] = Util.Unix(DateTime.UtcNow); } } catch { }
         }
         /// <summary>
         /// A rename only triggers a rescan and adds nothing to pendingDelete, so a renamed-away
         /// path becomes a tomb through the next scan but is never in the recent-deletion block.
         /// </summary>
-        private void OnSrvRenamed(object sender, System.IO.RenamedEventArgs e) { rescanPending = true; }
+        private void OnSrvRenamed(object sender, RenamedEventArgs e) { rescanPending = true; }
         /// <summary>
         /// The watcher raises Error when its 64 KB buffer overflows and events are lost; a full
         /// rescan covers what was missed.
         /// </summary>
-        private void OnSrvError(object sender, System.IO.ErrorEventArgs e) { rescanPending = true; }
+        private void OnSrvError(object sender, ErrorEventArgs e) { rescanPending = true; }
 
         private static bool IsSyncablePath(string full)
         {
             try
             {
                 if (string.IsNullOrEmpty(full)) return false;
-                string nm = System.IO.Path.GetFileName(full);
+                string nm = Path.GetFileName(full);
                 if (nm.StartsWith(".") || nm.StartsWith("~$")) return false;
                 if (Skip(full)) return false;
                 string lower = full.ToLowerInvariant();
@@ -1059,8 +1059,8 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             try
             {
-                double now = Util.Unix(System.DateTime.UtcNow);
-                List<System.Collections.Generic.KeyValuePair<string, double>> ds = new List<System.Collections.Generic.KeyValuePair<string, double>>();
+                double now = Util.Unix(DateTime.UtcNow);
+                List<KeyValuePair<string, double>> ds = new List<KeyValuePair<string, double>>();
                 lock (pendLock)
                 {
                     // An event is confirmed only once it is at least 1.5 s old, and is dropped if
