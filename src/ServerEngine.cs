@@ -122,46 +122,46 @@ namespace ShortcutToolkit.Tools.BackupTool
         private string[] GetList(string task) { return GetList(task, false); }
         private string[] GetList(string task, bool force)
         {
-            Dictionary<string, Tuple<long, double>> jd;
+            Dictionary<string, Tuple<long, double>> entries;
             DateTime lastScan;
             lock (indexLock)
             {
-                jd = null;
+                entries = null;
                 lastScan = DateTime.MinValue;
                 bool need = force
-                    || !fileIndex.TryGetValue(task, out jd)
+                    || !fileIndex.TryGetValue(task, out entries)
                     || !indexTime.TryGetValue(task, out lastScan)
                     || (DateTime.Now - lastScan).TotalSeconds > IndexRefreshSeconds;
                 if (need)
                 {
                     // 扫描前先保留当前索引做墓碑对比：否则扫描路径会把“曾有但现已不存在”的文件直接抹掉，永远不进入墓碑（删除同步失效）
-                    Dictionary<string, Tuple<long, double>> tjd;
-                    fileIndex.TryGetValue(task, out tjd);
-                    string[] tindex = Scan(task);
-                    jd = new Dictionary<string, Tuple<long, double>>();
-                    foreach (string x in tindex)
+                    Dictionary<string, Tuple<long, double>> oldEntries;
+                    fileIndex.TryGetValue(task, out oldEntries);
+                    string[] scanned = Scan(task);
+                    entries = new Dictionary<string, Tuple<long, double>>();
+                    foreach (string x in scanned)
                     {
-                        string[] tpart = x.Split('|');
-                        if (tpart.Length != 3) continue;
-                        string trel = Util.UnB64(tpart[0]);
-                        long tsize; double tmt;
-                        if (long.TryParse(tpart[1], NumberStyles.None, CultureInfo.InvariantCulture, out tsize)
-                            && double.TryParse(tpart[2], NumberStyles.Float, CultureInfo.InvariantCulture, out tmt))
-                            jd[trel] = Tuple.Create(tsize, tmt);
+                        string[] fields = x.Split('|');
+                        if (fields.Length != 3) continue;
+                        string rel = Util.UnB64(fields[0]);
+                        long size; double mt;
+                        if (long.TryParse(fields[1], NumberStyles.None, CultureInfo.InvariantCulture, out size)
+                            && double.TryParse(fields[2], NumberStyles.Float, CultureInfo.InvariantCulture, out mt))
+                            entries[rel] = Tuple.Create(size, mt);
                     }
-                    fileIndex[task] = jd; indexTime[task] = DateTime.Now;
+                    fileIndex[task] = entries; indexTime[task] = DateTime.Now;
                     // No diff is made on a task's first scan, because the index lives only in
                     // memory and there is no previous one. Files removed before that first scan
                     // never become tombs through this path. Later scans diff against the index
                     // built here.
-                    if (tjd != null && tjd.Count > 0) TombScan(task, tjd, jd);
+                    if (oldEntries != null && oldEntries.Count > 0) TombScan(task, oldEntries, entries);
                     // The raw scan lines are returned, so an entry that failed to parse is still
                     // sent to the client but is missing from the index.
-                    return tindex;
+                    return scanned;
                 }
-                List<string> tlist = new List<string>();
-                if (jd != null) foreach (var kv in jd) tlist.Add(Util.B64(kv.Key) + "|" + kv.Value.Item1.ToString(CultureInfo.InvariantCulture) + "|" + kv.Value.Item2.ToString("R", CultureInfo.InvariantCulture));
-                return tlist.ToArray();
+                List<string> list = new List<string>();
+                if (entries != null) foreach (var kv in entries) list.Add(Util.B64(kv.Key) + "|" + kv.Value.Item1.ToString(CultureInfo.InvariantCulture) + "|" + kv.Value.Item2.ToString("R", CultureInfo.InvariantCulture));
+                return list.ToArray();
             }
         }
 
@@ -169,10 +169,10 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             lock (indexLock)
             {
-                Dictionary<string, Tuple<long, double>> jd;
+                Dictionary<string, Tuple<long, double>> entries;
                 // Updated only when the task already has an index; otherwise the next GetList
                 // scans anyway.
-                if (fileIndex.TryGetValue(task, out jd)) jd[rel] = Tuple.Create(size, mt);
+                if (fileIndex.TryGetValue(task, out entries)) entries[rel] = Tuple.Create(size, mt);
             }
         }
 
@@ -180,8 +180,8 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             lock (indexLock)
             {
-                Dictionary<string, Tuple<long, double>> jd;
-                if (fileIndex.TryGetValue(task, out jd)) jd.Remove(rel);
+                Dictionary<string, Tuple<long, double>> entries;
+                if (fileIndex.TryGetValue(task, out entries)) entries.Remove(rel);
             }
         }
 
@@ -942,7 +942,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     // LoadDeletions, so it is a position in that list.
                     for (int k = 0; k < lines.Count; k++)
                     {
-                        string[] p0 = lines[k].Split('|'); if (p0.Length < 3) continue;
+                        string[] fields = lines[k].Split('|'); if (fields.Length < 3) continue;
                         if (i == index) { target = k; break; }
                         i++;
                     }
@@ -978,15 +978,15 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             lock (indexLock)
             {
-                Dictionary<string, Tuple<long, double>> jd;
-                if (fileIndex.TryGetValue(task, out jd))
+                Dictionary<string, Tuple<long, double>> entries;
+                if (fileIndex.TryGetValue(task, out entries))
                 {
                     // An empty rel clears the task's whole index.
                     string prefix = string.IsNullOrEmpty(rel) ? "" : rel + "\\";
                     List<string> rm = new List<string>();
-                    foreach (string k in jd.Keys)
+                    foreach (string k in entries.Keys)
                         if (string.IsNullOrEmpty(prefix) || k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) rm.Add(k);
-                    foreach (string k in rm) jd.Remove(k);
+                    foreach (string k in rm) entries.Remove(k);
                 }
             }
         }
