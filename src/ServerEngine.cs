@@ -109,7 +109,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     FileInfo fi = new FileInfo(p);
                     // mtime is fractional Unix seconds written with "R" so it parses back to the
                     // same double.
-                    double mt = (fi.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+                    double mt = Util.Unix(fi.LastWriteTimeUtc);
                     list.Add(Util.B64(rel) + "|" + fi.Length.ToString(CultureInfo.InvariantCulture) + "|" + mt.ToString("R", CultureInfo.InvariantCulture));
                 }
             }
@@ -805,7 +805,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                             if (path == null || !File.Exists(path)) Send(s, "ERROR NOT_FOUND");
                             else
                             {
-                                FileInfo fi = new FileInfo(path); double mt = (fi.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+                                FileInfo fi = new FileInfo(path); double mt = Util.Unix(fi.LastWriteTimeUtc);
                                 // The offset is clamped to the file length. The reply is "FILE
                                 // length start mtime" followed by length - start raw bytes, with
                                 // no trailing OK.
