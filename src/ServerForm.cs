@@ -81,7 +81,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             folder.Text=f; port.Text=p.ToString(); secret.Text=sec;
             // The box starts checked if either the saved config or the existing login entry asks
             // for it. The entry name must match the one written in Toggle.
-            this.startup.Checked = autoStart || ShortcutToolkit.Tools.BackupTool.Startup.Enabled("CalvotoBackupServer");
+            startup.Checked = autoStart || Startup.Enabled("CalvotoBackupServer");
 
             trayIcon = new NotifyIcon();
             // Falls back to the form's own icon, then to the system application icon, so the tray
@@ -169,10 +169,10 @@ namespace ShortcutToolkit.Tools.BackupTool
                 {MessageBox.Show("请填写存储目录、有效端口和至少 8 位共享密钥。",Product);return;}
                 // A failure to set login start is reported but does not stop the service from
                 // starting.
-                try { ShortcutToolkit.Tools.BackupTool.Startup.Set("CalvotoBackupServer", startup.Checked, "--server"); } catch (Exception ex) { MessageBox.Show("设置开机启动失败：" + ex.Message, Product); }
+                try { Startup.Set("CalvotoBackupServer", startup.Checked, "--server"); } catch (Exception ex) { MessageBox.Show("设置开机启动失败：" + ex.Message, Product); }
                 // Settings are saved before the engine starts, so they persist even if starting
                 // fails.
-                ShortcutToolkit.Tools.BackupTool.Config.SaveServer(folder.Text.Trim(), p, secret.Text, startup.Checked);
+                Config.SaveServer(folder.Text.Trim(), p, secret.Text, startup.Checked);
                 // The engine is kept only once Start has returned, so a failed start leaves the
                 // service stopped.
                 var eng=new ServerEngine(folder.Text.Trim(),p,secret.Text,SetStatus); eng.Start(); engine=eng;
