@@ -51,7 +51,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         public static string DefaultAdText = "赤月网络科技有限公司";
         public static string DefaultAdLink = "https://www.vendor-home.example";
 
-        private static string ConfigPath { get { return Net35.Combine(new[] { Application.StartupPath, "online-services.json" }); } }
+        private static string ConfigPath { get { return Net35.Combine(Application.StartupPath, "online-services.json"); } }
 
         public static List<ContactInfo> DefaultContacts()
         {
@@ -79,7 +79,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     client.Headers.Add("User-Agent", "CalvotoBackup/" + Version);
                     client.Encoding = Encoding.UTF8;
                     string json = client.DownloadString(url);
-                    try { File.WriteAllText(Net35.Combine(new[] { Application.StartupPath, "online-bootstrap.json" }), json, Encoding.UTF8); } catch { }
+                    try { File.WriteAllText(Net35.Combine(Application.StartupPath, "online-bootstrap.json"), json, Encoding.UTF8); } catch { }
                     List<string> ads = JsonHelper.MatchArray(json, "ads");
                     AdInfo barAd = null;
                     AdInfo imageAd = null;
@@ -133,7 +133,7 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             try
             {
-                string path = Net35.Combine(new[] { Application.StartupPath, "tool-version.json" });
+                string path = Net35.Combine(Application.StartupPath, "tool-version.json");
                 if (File.Exists(path)) { string v = JsonHelper.Match(File.ReadAllText(path, Encoding.UTF8), "\"version\"\\s*:\\s*\"([^\"]+)\""); if (!Net35.IsWhite(v)) return v; }
             }
             catch { }
@@ -182,12 +182,12 @@ namespace ShortcutToolkit.Tools.BackupTool
         {
             string currentExe = Application.ExecutablePath;
             string exeDir = Path.GetDirectoryName(currentExe) ?? Application.StartupPath;
-            string tempDir = Net35.Combine(new[] { exeDir, "update-temp" });
+            string tempDir = Net35.Combine(exeDir, "update-temp");
             string tempExe = "";
             try
             {
                 Directory.CreateDirectory(tempDir);
-                tempExe = Net35.Combine(new[] { tempDir, Path.GetFileNameWithoutExtension(currentExe) + ".new.exe" });
+                tempExe = Net35.Combine(tempDir, Path.GetFileNameWithoutExtension(currentExe) + ".new.exe");
                 using (WebClient client = new WebClient()) { client.Headers.Add("User-Agent", "CalvotoBackup/" + Version); client.DownloadFile(ResolveAbsolute(update.DownloadUrl), tempExe); }
                 byte[] head = new byte[2];
                 using (FileStream fs = new FileStream(tempExe, FileMode.Open, FileAccess.Read)) { if (fs.Read(head, 0, 2) != 2 || head[0] != 0x4D || head[1] != 0x5A) { fs.Close(); try { File.Delete(tempExe); } catch { } throw new InvalidDataException("下载的文件不是有效的可执行程序。"); } }
@@ -211,7 +211,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     "    Remove-Item -LiteralPath $backup -Force -ErrorAction SilentlyContinue", "    Remove-Item -LiteralPath " + q + tempDir.Replace("'", "''") + q + " -Recurse -Force -ErrorAction SilentlyContinue", "}",
                     "catch {", "    if (-not (Test-Path -LiteralPath $exe) -and (Test-Path -LiteralPath $backup)) {", "        try { Copy-Item -LiteralPath $backup -Destination $exe -Force -ErrorAction Stop } catch { }", "    }", "}"
                 });
-                string scriptPath = Net35.Combine(new[] { tempDir, "apply-update.ps1" }); File.WriteAllText(scriptPath, script, new UTF8Encoding(true));
+                string scriptPath = Net35.Combine(tempDir, "apply-update.ps1"); File.WriteAllText(scriptPath, script, new UTF8Encoding(true));
                 Process.Start(new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + scriptPath + "\"", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = false });
                 Application.Exit();
             }
@@ -246,16 +246,15 @@ namespace ShortcutToolkit.Tools.BackupTool
                     // 1) 优先用服务器下发的广告图
                     if (!Net35.IsWhite(url)) { try { using (WebClient client = new TimeoutWebClient()) { client.Headers.Add("User-Agent", "CalvotoBackup/" + Version); using (MemoryStream stream = new MemoryStream(client.DownloadData(url))) using (Image loaded = Image.FromStream(stream)) image = new Bitmap(loaded); } } catch { image = null; } }
                     // 2) 本地/离线横幅：应用目录下的「默认横幅.png」
-                    if (image == null) { string bannerPath = Net35.Combine(new[] { Application.StartupPath, "默认横幅.png" }); if (File.Exists(bannerPath)) { try { using (Image loaded = Image.FromFile(bannerPath)) image = new Bitmap(loaded); } catch { image = null; } } }
+                    if (image == null) { string bannerPath = Net35.Combine(Application.StartupPath, "默认横幅.png"); if (File.Exists(bannerPath)) { try { using (Image loaded = Image.FromFile(bannerPath)) image = new Bitmap(loaded); } catch { image = null; } } }
                     // 3) 应用内嵌的横幅资源
                     if (image == null) { try { using (Stream embedded = OpenEmbeddedBanner()) { if (embedded != null) using (Image loaded = Image.FromStream(embedded)) image = new Bitmap(loaded); } } catch { image = null; } }
                     // 4) 全部失败时绘制离线图文广告，避免出现空白
                     if (image == null) image = CreateOfflineAdImage();
                 }
                 catch { if (image == null) image = CreateOfflineAdImage(); }
-                Image final = image;
-                if (target != null && !target.IsDisposed) { try { target.BeginInvoke((Action)delegate { try { if (target.Image != null) target.Image.Dispose(); target.Image = final; target.Visible = true; } catch { try { final.Dispose(); } catch { } } }); } catch { try { final.Dispose(); } catch { } } }
-                else { try { final.Dispose(); } catch { } }
+                if (target != null && !target.IsDisposed) { try { target.BeginInvoke((Action)delegate { try { if (target.Image != null) target.Image.Dispose(); target.Image = image; target.Visible = true; } catch { try { image.Dispose(); } catch { } } }); } catch { try { image.Dispose(); } catch { } } }
+                else { try { image.Dispose(); } catch { } }
             });
             thread.IsBackground = true;
             thread.Start();
@@ -309,7 +308,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             while ((idx = input.IndexOf(oldValue, StringComparison.OrdinalIgnoreCase)) >= 0) input = input.Remove(idx, oldValue.Length).Insert(idx, newValue);
             return input;
         }
-        private static string CachePath { get { return Net35.Combine(new[] { Application.StartupPath, "online-bootstrap.json" }); } }
+        private static string CachePath { get { return Net35.Combine(Application.StartupPath, "online-bootstrap.json"); } }
         private static string ExtractAboutObject(string json)
         {
             Match m = Regex.Match(json, "\"about\"\\s*:\\s*\\{", RegexOptions.Singleline);
@@ -396,7 +395,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             form.MinimizeBox = false;
             try
             {
-                string icoPath = Net35.Combine(new[] { Application.StartupPath, "自动备份工具.ico" });
+                string icoPath = Net35.Combine(Application.StartupPath, "自动备份工具.ico");
                 if (File.Exists(icoPath)) form.Icon = new Icon(icoPath);
             }
             catch { }
