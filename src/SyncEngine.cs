@@ -194,7 +194,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             Conn c = OpenTask(t);
             try
             {
-                // 1. 墓碑：服务端删除的文件/目录，本地跟随删除
+                // 墓碑：服务端删除的文件/目录，本地跟随删除
                 foreach (string x in ReadList(c, "TOMBS"))
                 {
                     string key = Util.UnB64(x).Replace('/', '\\');
@@ -214,7 +214,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                     }
                     catch (Exception ex) { Logger.Error("跟随删除失败: " + key, ex); }
                 }
-                // 2. 服务端清单
+                // 服务端清单
                 foreach (string x in ReadList(c, "LIST"))
                 {
                     string[] p = x.Split('|'); long size; double mt;
@@ -239,7 +239,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             }
             catch (Exception ex) { Quit(c); status("本地目录无法读取，已跳过：" + local + "（" + ex.Message + "）"); return; }
 
-            // 3. 逐个路径决定方向
+            // 逐个路径决定方向
             List<string> ups = new List<string>(), downs = new List<string>(), dels = new List<string>();
             foreach (var kv in mine)
             {
@@ -269,7 +269,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             }
             finally { Quit(c); }
 
-            // 4/5/6. 并发传输
+            // 并发传输
             List<Action<Conn>> jobs = new List<Action<Conn>>();
             int ok = 0, failed = 0, done = 0;
             foreach (string rel in ups) { string r0 = rel; jobs.Add(k => { if (Upload(k, local, r0, db)) Interlocked.Increment(ref ok); else Interlocked.Increment(ref failed); }); }
