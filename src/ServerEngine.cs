@@ -222,7 +222,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             }
         }
 
-        // 完整性校验：对象文件在且内容哈希一致，才视为有效（.ok 標記；损坏则删除重收）
+        // 完整性校验：对象文件在且内容哈希一致，才视为有效（.ok 标记；损坏则删除重收）
         private bool ObjectIntact(string hash)
         {
             string p = ObjectsPath(hash), okp = ObjectOkFile(hash);
