@@ -750,7 +750,7 @@ namespace ShortcutToolkit.Tools.BackupTool
                                 // A blocked upload also moves an existing server copy to the trash
                                 // and drops it from the index.
                                 if (DeletionBlocks(task, rel)) { string del = Net35.Combine(task, rel); if (File.Exists(del)) { try { DeleteToTrash(del); RemoveIndex(task, rel); } catch { } } Logger.Warn("拒绝接收已被删除的文件（删除记录拦截）: " + rel); Send(s, "ERROR DELETED"); continue; }
-                                    string temp = Net35.Combine(task, rel) + ".backup_srv";
+                                string temp = Net35.Combine(task, rel) + ".backup_srv";
                                 // E.g. the client asks for 5000 and .backup_srv holds 5000 bytes,
                                 // so "READY 5000" is sent and size - 5000 bytes follow; any other
                                 // length gives READY 0 and the whole file.
@@ -1168,11 +1168,11 @@ namespace ShortcutToolkit.Tools.BackupTool
                     DateTime t;
                     if (p.Length < 3 || !DateTime.TryParse(p[0], out t)) continue;
                     if (now - Util.Unix(t) > TombDays * 86400.0) continue;
-                    string rel2 = p[2];
+                    string logged = p[2];
                     string local;
                     // Log paths start with the task folder name, so entries of other tasks are
                     // skipped; for the whole-tree task the stored path is used as is.
-                    if (whole) local = rel2; else { if (!rel2.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue; local = rel2.Substring(prefix.Length); }
+                    if (whole) local = logged; else { if (!logged.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue; local = logged.Substring(prefix.Length); }
                     if (p[1] == "D")
                     {
                         string dn = (local ?? "").TrimEnd('\\', '/');
