@@ -57,7 +57,7 @@ namespace ShortcutToolkit.Tools.BackupTool
             y+=37;
             LabelOf("监听端口",15,y); port=TextOf(100,y,80);
             LabelOf("共享密钥",200,y); secret=TextOf(285,y,195); secret.UseSystemPasswordChar=true;
-            var eye=BtnOf("👁",484,y-1,32,(_,__)=>{secret.UseSystemPasswordChar=!secret.UseSystemPasswordChar;((Button)_).Text=secret.UseSystemPasswordChar?"👁":"🔒";});
+            var eye=BtnOf("👁",484,y-1,32,(s,__)=>{secret.UseSystemPasswordChar=!secret.UseSystemPasswordChar;((Button)s).Text=secret.UseSystemPasswordChar?"👁":"🔒";});
             eye.FlatStyle=FlatStyle.Flat;eye.FlatAppearance.BorderColor=Color.FromArgb(148,163,184);eye.Font=Net35.UIFont(9f);
             toggle=BtnOf("启动服务",540,y-1,105,Toggle); toggle.BackColor=Color.FromArgb(22,163,74); toggle.ForeColor=Color.White;
             y+=43;
