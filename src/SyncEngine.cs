@@ -272,8 +272,8 @@ namespace ShortcutToolkit.Tools.BackupTool
             // 并发传输
             List<Action<Conn>> jobs = new List<Action<Conn>>();
             int ok = 0, failed = 0, done = 0;
-            foreach (string rel in ups) { string r0 = rel; jobs.Add(k => { if (Upload(k, local, r0, db)) Interlocked.Increment(ref ok); else Interlocked.Increment(ref failed); }); }
-            foreach (string rel in downs) { string r0 = rel; jobs.Add(k => { if (Download(k, local, r0, db)) Interlocked.Increment(ref ok); else Interlocked.Increment(ref failed); }); }
+            foreach (string rel in ups) { jobs.Add(k => { if (Upload(k, local, rel, db)) Interlocked.Increment(ref ok); else Interlocked.Increment(ref failed); }); }
+            foreach (string rel in downs) { jobs.Add(k => { if (Download(k, local, rel, db)) Interlocked.Increment(ref ok); else Interlocked.Increment(ref failed); }); }
             int total = jobs.Count;
             if (total > 0) progress(0, total);
             List<Thread> workers = new List<Thread>();
